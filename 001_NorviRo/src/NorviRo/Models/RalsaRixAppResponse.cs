@@ -1,0 +1,17 @@
+using MapTracking;
+using Newtonsoft.Json;
+using SQLite;
+using com.ralsarix.ralsarix;
+using NorviRo.Services;
+using NorviRo.Models.Repeater;
+
+namespace com.ralsarix.ralsarix
+{
+    public class RalsaRixAppResponse
+    {
+        public string appCode { get; set; }
+        public string employeeId { get; set; }
+        public string url { get; set; }
+        public string Error { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+public class CustomDatePicker : DatePicker
+{
+    public CustomDatePicker()
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+public class CustomEntry : Editor
+{
+    public CustomEntry()
+    {
+        
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace com.ralsarix.ralsarix.Messages
+{
+
+    public class LocationErrorMessage
+    {
+        public Exception Exception { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace com.ralsarix.ralsarix.Messages
+{
+    public class StopServiceMessage
+    {
+    }
+}
