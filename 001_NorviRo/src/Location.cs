@@ -6,7 +6,7 @@ using Xamarin.Forms;
 using Plugin.LocalNotification;
 
 
-namespace com.ralsarix.ralsarix
+namespace com.ralsarix.ralsarix.Tracking
 {
     public class Location
     {

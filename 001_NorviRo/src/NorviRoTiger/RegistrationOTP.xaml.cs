@@ -232,9 +232,9 @@ namespace com.ralsarix.ralsarix
             var answer = await DisplayActionSheet(App.Translate("Choose Option"), App.Translate("Cancel"), null, Localizationlanguage.English.ToString(), "සිංහල","Español");
             App.language = (Int32)Localizationlanguage.English;
             if (answer == "සිංහල")
-                App.language = (Int32)(Localizationlanguage.Sinhala);
+                App.language = (Int32)(Localizationlanguage.Sinhalese);
             if (answer == "Español")
-                App.language = (Int32)(Localizationlanguage.Spanish);
+                App.language = (Int32)(Localizationlanguage.Español);
             App.Current.MainPage = new NavigationPage(new RegistrationOTP(true, false, null));
         }
 

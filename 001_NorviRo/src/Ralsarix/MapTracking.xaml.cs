@@ -599,7 +599,7 @@ namespace com.ralsarix.ralsarix
 		void OnTrackingInfo(object sender, EventArgs e)
 		{
 			if (MainPage.UserData.TrackingInfo != null)
-				Navigation.PushModalAsync(new NavigationPage(new WebViewPage(MainPage.UserData.TrackingInfo, MissingWorkforce.Text, null)));
+				Navigation.PushModalAsync(new NavigationPage(new WebViewPage(MainPage.UserData.TrackingInfo, MissingWorkforce.Text, null, 0)));
 		}
 	}
 }

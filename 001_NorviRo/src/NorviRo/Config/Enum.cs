@@ -69,4 +69,10 @@ namespace com.ralsarix.ralsarix
         Punch = 18,
         Letter = 19
     }
+
+    [Flags]
+    public enum MobileAppFlags : int
+    {
+        ShowGroupPunch = 8192
+    }
 }

@@ -1,4 +1,3 @@
-using MapTracking;
 using com.ralsarix.ralsarix;
 using Newtonsoft.Json;
 

@@ -1,9 +1,6 @@
-using MapTracking;
 using Newtonsoft.Json;
 using SQLite;
 using com.ralsarix.ralsarix;
-using NorviRo.Services;
-using NorviRo.Models.Repeater;
 
 namespace com.ralsarix.ralsarix
 {

@@ -1,10 +1,8 @@
-using MapTracking;
 using Xamarin.Forms;
 using System;
 using Plugin.Media.Abstractions;
 using SQLite;
 using System.Collections.Generic;
-using NorviRo.Services;
 
 namespace com.ralsarix.ralsarix
 {

@@ -30,7 +30,7 @@ namespace com.ralsarix.ralsarix
 
         void OnHelp(object sender, EventArgs e)
         {
-          MainPage.OnTroubleshoot(sender, e);
+          MainPage._OnTroubleshoot(sender, e);
         }
 
         void OnRegister(object sender, EventArgs e)        {            

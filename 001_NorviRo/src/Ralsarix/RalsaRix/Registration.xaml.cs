@@ -50,7 +50,7 @@ namespace com.ralsarix.ralsarix
         {
             if (MainPage._RecentClick(2) > 0) return;
             Navigation.PopModalAsync();
-            Navigation.PushModalAsync(new NavigationPage(new RegistrationOTP(!CloseAbout.IsVisible)));
+            Navigation.PushModalAsync(new NavigationPage(new RegistrationOTP(!CloseAbout.IsVisible, false, null)));
         }
 
         
@@ -78,7 +78,7 @@ namespace com.ralsarix.ralsarix
                 {
                     try
                     {
-                        string response = RegistrationOTP.GetResponse(url);
+                        string response = RegistrationOTP.GetResponse(url, null);
                         ValidateURLResponse validateURLResponse = JsonConvert.DeserializeObject<ValidateURLResponse>(response);
                         Device.BeginInvokeOnMainThread(async () =>
                         {

@@ -988,7 +988,7 @@ namespace com.ralsarix.ralsarix
                 }
                 else
                 {
-                    if (timerData.timeStartTime != null)
+                    if (timerData.timeStartTime == null)
                     {
                         ActivateTimer();
                         ShowRetry();
@@ -1154,6 +1154,76 @@ namespace com.ralsarix.ralsarix
             public static int GetId(BindableObject view) { return (int)view.GetValue(IdProperty); }
             public static void SetId(BindableObject view, int value) { view.SetValue(IdProperty, value); }
         }
+        public static Dictionary<int, string> buttonUrls = new Dictionary<int, string>();
+
+        public void UpdateUI()
+        {
+            UpdateMainActivity(App.Database, CompanyLogo, TitleLogo, MenuBackground, EmployeeName);
+            inOut = UserData.InOut;
+            PunchButtonLabel.Text = App.Translate(UserData.InOutDisplay ?? (inOut ? "Check Out" : "Check In"));
+            if (UserData.InOutDisplayColor != null)
+                PunchButtonLabel.TextColor = Color.FromHex(UserData.InOutDisplayColor);
+            WorkPunchFrame.IsVisible = (UserData.MobileAppFlags & (int)AttendanceFlags.WorkPunch) != 0;
+            GroupPunchFrame.IsVisible = (UserData.MobileAppFlags & (int)MobileAppFlags.ShowGroupPunch) != 0;
+            GroupPunchStr = UserData.GroupPunch;
+
+            // Button 0 is the work punch and button 4 the group punch; a group of buttons shows once, by its group name.
+            Buttons.Children.Clear();
+            HashSet<string> groups = new HashSet<string>();
+            foreach (var button in UserData.buttonDetails)
+            {
+                if (button.Id == 0 || button.Id == 4 || (button.ButtonGroup != null && !groups.Add(button.ButtonGroup)))
+                    continue;
+                Frame frame = new Frame();
+                frame.BackgroundColor = Color.White;
+                frame.CornerRadius = 10;
+                frame.HasShadow = false;
+                frame.Margin = new Thickness(0, 0, 0, 5);
+                StackLayoutEx.SetId(frame, button.Id);
+                TapGestureRecognizer tap = new TapGestureRecognizer();
+                tap.Tapped += OnButtonTapped;
+                frame.GestureRecognizers.Add(tap);
+
+                StackLayout container = new StackLayout();
+                container.Orientation = StackOrientation.Horizontal;
+                frame.Content = container;
+                Label logo = new Label();
+                logo.Text = button.ButtonLogo;
+                logo.FontFamily = Constants.fontAwsomeName;
+                logo.VerticalOptions = LayoutOptions.Center;
+                container.Children.Add(logo);
+                StackLayout vertical = new StackLayout();
+                container.Children.Add(vertical);
+                Label name = new Label();
+                name.Text = App.Translate(button.ButtonGroup ?? button.ButtonName);
+                name.FontAttributes = FontAttributes.Bold;
+                vertical.Children.Add(name);
+                if (button.ButtonGroup == null && button.ButtonHelp != null)
+                {
+                    Label help = new Label();
+                    help.Text = button.ButtonHelp;
+                    vertical.Children.Add(help);
+                }
+                Buttons.Children.Add(frame);
+            }
+            UpdateLocationTrackingStatus();
+            ShowMessages(false);
+        }
+
+        public void ShowMessages(bool animate)
+        {
+            Messages.Children.Clear();
+            foreach (int id in RalsaRixDatabase.ExecuteIntList("Select Id From Messages Order By Id Desc"))
+            {
+                int type = RalsaRixDatabase.ExecuteInt("Select Type From Messages Where Id=" + id.ToString()).Value;
+                Frame frame = ShowMessage(type, RalsaRixDatabase.ExecuteString("Select Message From Messages Where Id=" + id.ToString()));
+                StackLayoutEx.SetId(frame, id);
+                TapGestureRecognizer tap = new TapGestureRecognizer();
+                tap.Tapped += OnMessageTapped;
+                frame.GestureRecognizers.Add(tap);
+            }
+        }
+
         public Frame ShowMessage(int Type, string message)
         {
             Frame frame = new Frame();

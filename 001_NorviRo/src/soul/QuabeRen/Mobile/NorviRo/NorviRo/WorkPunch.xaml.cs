@@ -78,6 +78,23 @@ namespace com.ralsarix.ralsarix
                 ValidateWorkPunch(false);
             }
         }
+        // One grid row: a frame tagged with the grid's componentId holding a field of each grid column, put before the Add button.
+        void OnAdd(EvaluationField field, object sender)
+        {
+            StackLayout rowFields = new StackLayout();
+            foreach (var gridField in field.gridDetails.gridFields)
+                foreach (var view in GenerateField(gridField))
+                    rowFields.Children.Add(view);
+            Frame row = new Frame();
+            row.AutomationId = field.componentId.ToString();
+            row.HasShadow = false;
+            row.Content = rowFields;
+            int index = EvaluationForm.Children.IndexOf((View)sender);
+            if (index == -1)
+                EvaluationForm.Children.Add(row);
+            else
+                EvaluationForm.Children.Insert(index, row);
+        }
         List<View> GenerateField(EvaluationField field)
         {
             List<View> views = new List<View>();

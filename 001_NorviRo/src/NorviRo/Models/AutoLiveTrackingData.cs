@@ -1,0 +1,10 @@
+using System;
+
+namespace com.ralsarix.ralsarix
+{
+    public class AutoLiveTrackingData
+    {
+        public DateTime startTime { get; set; }
+        public DateTime endTime { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace com.ralsarix.ralsarix
+{
+    public class TaskItem
+    {
+    }
+}

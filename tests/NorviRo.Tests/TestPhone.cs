@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using com.ralsarix.ralsarix;
+using Phone;
+using RalsaRixServer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NorviRo.Tests
+{
+    /// <summary>Runs the app as the Android head does, on the phone stand-in, against a fresh RalsaRix server stand-in.</summary>
+    public static class TestPhone
+    {
+        static readonly MainActivity activity = new MainActivity();
+        static bool created;
+        public static Server Server { get; private set; }
+
+        static TestPhone()
+        {
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Directory.CreateTempSubdirectory("norviro-phone").FullName);
+        }
+
+        /// <summary>A new server with the data file as it ships, and the app started on a phone with nothing stored.</summary>
+        public static string StartFresh()
+        {
+            StartServer();
+            if (App.Database != null)
+            {
+                App.Database.Close();
+                File.Delete(App.Database.DatabasePath);
+            }
+            return Restart();
+        }
+
+        /// <summary>Starts the app again, as after quit, with what the phone stored.</summary>
+        public static string Restart()
+        {
+            App.Database?.Close();
+            if (created)
+                MainLoop.Invoke(() => new App());
+            else
+            {
+                created = true;
+                activity.OnCreate();
+            }
+            return Do("wait 0");
+        }
+
+        /// <summary>Registers the employee as RegistrationOTP does, and returns MainPage's screen.</summary>
+        public static string Register(string staffId, string otp)
+        {
+            StartFresh();
+            RegistrationOTP._RegisterWithURL(App.GetRalsaRixURL() + "&ValidateOTP=" + otp + "&ValidateEmployeeCode=" + staffId);
+            return Do("wait 0");
+        }
+
+        public static void StartServer()
+        {
+            Server?.Dispose();
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Server = new Server(Path.Combine(AppContext.BaseDirectory, "data.json"), port, TextWriter.Null);
+            Environment.SetEnvironmentVariable("RALSARIX_URL", Server.Url);
+        }
+
+        public static string Do(string command) => Touchscreen.Do(command);
+    }
+}
