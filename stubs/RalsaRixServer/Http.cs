@@ -25,8 +25,7 @@ namespace RalsaRixServer
 
         static string Decode(string s) => Uri.UnescapeDataString(s.Replace('+', ' '));
 
-        /// <summary>The parts of a multipart/form-data body by name, the fields of a urlencoded body,
-        /// or any other body as the part "body".</summary>
+        /// <summary>The parts of a multipart/form-data body by name.</summary>
         public static Dictionary<string, byte[]> ReadParts(HttpListenerRequest req)
         {
             var parts = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
@@ -57,10 +56,6 @@ namespace RalsaRixServer
                     pos = next;
                 }
             }
-            else if (ct.StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase) && !(body.Length > 1 && body[0] == 'x' && body[1] == '\''))
-                foreach (var kv in ParseQuery(Encoding.UTF8.GetString(body))) parts[kv.Key] = Encoding.UTF8.GetBytes(kv.Value);
-            else if (body.Length > 0)
-                parts["body"] = body;
             return parts;
         }
     }

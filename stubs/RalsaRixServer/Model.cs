@@ -192,7 +192,6 @@ namespace RalsaRixServer
         public string WorkPunchRemarks;
         public Dictionary<string, string> FormValues = new Dictionary<string, string>();  // the filled work punch form
         public List<byte[]> PunchSnap = new List<byte[]>();  // punch snap, then odometer snap
-        public bool FromWebView;                // posted by button 0's web page
         public string Message;
     }
 }

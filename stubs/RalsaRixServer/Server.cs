@@ -226,34 +226,24 @@ namespace RalsaRixServer
 
         Reply PostAttendance(Dictionary<string, string> q, Dictionary<string, byte[]> parts)
         {
-            var p = Record(q, parts, false, out string error, out bool retry, out var c, out var e);
+            var p = Record(q, parts, out string error, out bool retry, out var c, out var e);
             if (p == null) return Error(error, retry ? (bool?)null : false);
             return Json(new { p.Message, validateURLResponse = BuildUserData(c, e, 0, null, out _) });
         }
 
-        Punch Record(Dictionary<string, string> q, Dictionary<string, byte[]> parts, bool webView,
-            out string error, out bool retry, out Company c, out Employee e)
+        Punch Record(Dictionary<string, string> q, Dictionary<string, byte[]> parts, out string error, out bool retry, out Company c, out Employee e)
         {
             retry = false;
             error = Authenticate(q, out c, out e);
             if (error != null) return null;
             string timeText = Get(q, "Time") ?? "";
-            DateTime time = default;
-            bool timeOk;
-            if (webView)   // button 0's page gets the UTC ticks of the punch
-            {
-                timeOk = long.TryParse(timeText, NumberStyles.None, Inv, out long ticks) && ticks > 0 && ticks < DateTime.MaxValue.Ticks - TimeSpan.TicksPerDay;
-                if (timeOk) time = new DateTime(ticks).AddMinutes(c.UtcOffsetMinutes);
-            }
-            else timeOk = DateTime.TryParseExact(timeText, "yyyy-MM-dd HH:mm:ss", Inv, DateTimeStyles.None, out time);
-            if (!timeOk)
+            if (!DateTime.TryParseExact(timeText, "yyyy-MM-dd HH:mm:ss", Inv, DateTimeStyles.None, out DateTime time))
             {
                 retry = true;   // no retryPostAttendance in the answer: the app keeps the punch and retries
                 error = "Could not read the punch Time '" + timeText + "'";
                 return null;
             }
-            int io = 2;
-            if (!webView && (!int.TryParse(Get(q, "InOut"), out io) || !Kinds.Contains(io)))
+            if (!int.TryParse(Get(q, "InOut"), out int io) || !Kinds.Contains(io))
             {
                 error = "Unknown InOut '" + Get(q, "InOut") + "'";
                 return null;
@@ -268,13 +258,11 @@ namespace RalsaRixServer
             {
                 Id = nextPunchId++, EmployeeId = e.EmployeeId, StaffId = e.StaffId, InOut = io, Latitude = lat, Longitude = lon,
                 Time = time, Address = Get(q, "Address"), GroupPunch = q.ContainsKey("GroupPunch"),
-                GeoFenceRemarks = Get(q, "GeoFenceRemarks"), TaskId = Get(q, "TaskId"), FromWebView = webView,
+                GeoFenceRemarks = Get(q, "GeoFenceRemarks"), TaskId = Get(q, "TaskId"),
                 DistanceInMts = int.TryParse(Get(q, "DistanceInMts"), out int d) ? d : (int?)null,
                 DeviceTime = long.TryParse(Get(q, "DeviceTime"), out long dt) ? dt : (long?)null,
             };
             if (parts.TryGetValue("PunchSnap", out var snap)) p.PunchSnap = SplitSnap(snap);
-            else if (parts.TryGetValue("body", out var body) && Encoding.ASCII.GetString(body).StartsWith("x'"))
-                p.PunchSnap = SplitSnap(Convert.FromHexString(Encoding.ASCII.GetString(body).Trim().Trim('x', '\'')));
             p.WorkPunchRemarks = parts.TryGetValue("WorkPunchRemarks", out var rem) ? Encoding.UTF8.GetString(rem) : Get(q, "WorkPunchRemarks");
 
             string who = e.StaffId + " " + e.EmployeeName;
@@ -289,27 +277,19 @@ namespace RalsaRixServer
             else if (p.WorkPunchRemarks != null)
                 Log("  remarks: " + p.WorkPunchRemarks);
 
-            // the new state: in/out and last position (the group's members too on a group punch)
-            var affected = new List<Employee> { e };
-            if (p.GroupPunch) affected.AddRange(GroupMembers(c, e).Where(x => x.EmployeeId != p.EmployeeId));
-            foreach (var x in affected)
+            // the new state: in/out and last position
+            if (io == 0 || io == 1) e.InOutStatus = io;
+            if (io < 100 && (lat != 0 || lon != 0))
             {
-                if (io == 0 || io == 1) x.InOutStatus = io;
-                if (io < 100 && (lat != 0 || lon != 0))
-                {
-                    x.LastLat = lat; x.LastLon = lon; x.LastTime = time; x.LastPunchId = p.Id; x.LastKind = KindName(io);
-                }
+                e.LastLat = lat; e.LastLon = lon; e.LastTime = time; e.LastPunchId = p.Id; e.LastKind = KindName(io);
             }
             p.Message = KindName(io) + " recorded at " + time.ToString("HH:mm", Inv) + Place(c, e, lat, lon, io)
-                + (p.GroupPunch ? " (Group Punch" + (affected.Count > 1 ? ": " + string.Join(", ", affected.Select(x => x.StaffId)) : "") + ")" : "");
+                + (p.GroupPunch ? " (Group Punch for " + e.GroupPunch + ")" : "");
             Log("  " + p.Message);
             punches.Add(p);
             return p;
         }
 
-        /// <summary>The employees whose staff ids the employee's GroupPunch text names.</summary>
-        static IEnumerable<Employee> GroupMembers(Company c, Employee e) => e.GroupPunch == null ? Enumerable.Empty<Employee>()
-            : c.Employees.Where(x => Regex.IsMatch(e.GroupPunch, @"\b" + Regex.Escape(x.StaffId) + @"\b", RegexOptions.IgnoreCase));
 
         string Place(Company c, Employee e, double lat, double lon, int io)
         {
@@ -444,7 +424,10 @@ namespace RalsaRixServer
                     if (f.InitialValue == "today") f.InitialValue = DateTime.Today.Ticks.ToString(Inv);
             }
             if (reason == 1 || reason == 3)
+            {
                 ud.WorkforceLocations = c.Employees.Where(x => x != e).Select(x => Locate(c, x)).Where(x => x != null).ToList();
+                ud.TrackingInfo = "<html><body><h3>Workforce</h3><ul>" + string.Concat(ud.WorkforceLocations.Select(w => "<li>" + H(w.Info) + "</li>")) + "</ul></body></html>";
+            }
             if (reason == 2)
             {
                 var x = c.Employees.Find(y => y.EmployeeId.ToString(Inv) == individualId || string.Equals(y.StaffId, individualId, StringComparison.OrdinalIgnoreCase));
@@ -570,22 +553,8 @@ namespace RalsaRixServer
             string name = Get(q, "Name") ?? "Page";
             var (co, emp) = FindStaff(Get(q, "StaffId"));
             string title = emp?.Buttons.Find(b => b.Page == name)?.ButtonName ?? name;
-            if (q.ContainsKey("PostAttendance"))   // button 0: the work punch opened in a web view
-            {
-                var p = Record(q, parts, true, out string error, out _, out var c, out var e);
-                if (p == null) return Html(title, "<p style=\"color:#dc3545\" id=\"error\">" + H(error) + "</p>", 400);
-                return Html(title, "<p id=\"message\">" + H(p.Message) + "</p><p>" + H(e.StaffId + " " + e.EmployeeName + ", " + c.CompanyName) + "</p>"
-                    + (p.Address != null ? "<p>" + H(p.Address) + "</p>" : ""));
-            }
             var body = new StringBuilder("<p>" + H(emp != null ? emp.StaffId + " " + emp.EmployeeName + ", " + co.CompanyName : "Unknown employee") + "</p>");
             if (q.ContainsKey("ValidUntil")) body.Append("<p>This link is valid until " + H(Get(q, "ValidUntil")) + ".</p>");
-            if (emp?.GroupPunch != null && name == "GroupPunch")
-            {
-                body.Append("<p>" + H(emp.GroupPunch) + "</p><ul>");
-                foreach (var x in GroupMembers(co, emp))
-                    body.Append("<li>" + H(x.StaffId + " " + x.EmployeeName + ": " + (x.InOutStatus == 1 ? "in" : "out")) + "</li>");
-                body.Append("</ul>");
-            }
             return Html(title, body.ToString());
         }
     }

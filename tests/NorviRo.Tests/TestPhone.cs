@@ -17,6 +17,7 @@ namespace NorviRo.Tests
         static readonly MainActivity activity = new MainActivity();
         static bool created;
         public static Server Server { get; private set; }
+        public static StringWriter ServerLog { get; private set; }
 
         static TestPhone()
         {
@@ -27,6 +28,8 @@ namespace NorviRo.Tests
         public static string StartFresh()
         {
             StartServer();
+            Hardware.Position = null;
+            Hardware.Photos.Clear();
             if (App.Database != null)
             {
                 App.Database.Close();
@@ -38,6 +41,8 @@ namespace NorviRo.Tests
         /// <summary>Starts the app again, as after quit, with what the phone stored.</summary>
         public static string Restart()
         {
+            while (Do("wait 0").Contains("[alert]"))
+                Do("back");
             App.Database?.Close();
             if (created)
                 MainLoop.Invoke(() => new App());
@@ -64,7 +69,8 @@ namespace NorviRo.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            Server = new Server(Path.Combine(AppContext.BaseDirectory, "data.json"), port, TextWriter.Null);
+            ServerLog = new StringWriter();
+            Server = new Server(Path.Combine(AppContext.BaseDirectory, "data.json"), port, TextWriter.Synchronized(ServerLog));
             Environment.SetEnvironmentVariable("RALSARIX_URL", Server.Url);
         }
 

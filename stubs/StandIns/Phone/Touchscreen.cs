@@ -54,10 +54,12 @@ namespace Phone
             switch (verb)
             {
                 case "tap":
-                    return Find(rest, out Element element) ?? Tap(element);
+                    return Find(rest, Tappable, out Element element) ?? Tap(element);
                 case "type":
                     string[] parts = rest.Split(' ', 2);
-                    return Find(parts[0], out Element input) ?? (input.ScreenType(parts.Length > 1 ? parts[1] : "") ? null : parts[0] + " takes no typing");
+                    string text = parts.Length > 1 ? parts[1] : "";
+                    // typing into a frame types into the first entry inside it
+                    return Find(parts[0], e => true, out Element input) ?? (input.ScreenType(text) || Visible(input).Any(e => e.ScreenType(text)) ? null : parts[0] + " takes no typing");
                 case "answer":
                     Dialogs.Dialog dialog = TopDialog();
                     if (dialog == null) return "no alert is open";
@@ -122,19 +124,29 @@ namespace Phone
                 handled = true;
             }
             if (handled) return null;
-            for (Element e = element; e != null; e = e.Parent)
-                if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
-                {
-                    if (!view.IsEnabled) return "it is disabled";
-                    foreach (TapGestureRecognizer tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
-                        tap.SendTapped(view);
-                    return null;
-                }
-            return "nothing happens";
+            View view = TapTarget(element);
+            if (view == null) return "nothing happens";
+            if (!view.IsEnabled) return "it is disabled";
+            foreach (TapGestureRecognizer tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+                tap.SendTapped(view);
+            return null;
         }
 
-        /// <summary>TARGET is an x:Name, an AutomationId or a visible text (else a part of one); TARGET:N takes the N-th match.</summary>
-        static string Find(string target, out Element found)
+        // the element, or the nearest one it is inside, that has a tap gesture
+        static View TapTarget(Element element)
+        {
+            for (Element e = element; e != null; e = e.Parent)
+                if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                    return view;
+            return null;
+        }
+
+        static bool Tappable(Element e) => e is Button || e is CheckBox || e is RadioButton || e is MenuItem
+            || e.Effects.OfType<TouchEffect>().Any() || TapTarget(e) != null;
+
+        /// <summary>TARGET is an x:Name, an AutomationId or a visible text (else a part of one), usable ones first;
+        /// TARGET:N takes the N-th match.</summary>
+        static string Find(string target, Func<Element, bool> usable, out Element found)
         {
             int nth = 1;
             int colon = target.LastIndexOf(':');
@@ -143,6 +155,7 @@ namespace Phone
             List<Element> matches = shown.Where(e => e.StyleId == target || e.AutomationId == target || TextOf(e) == target).ToList();
             if (matches.Count == 0)
                 matches = shown.Where(e => TextOf(e)?.IndexOf(target, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            if (matches.Any(usable)) matches = matches.Where(usable).ToList();
             found = matches.Skip(nth - 1).FirstOrDefault();
             return found == null ? "nothing on the screen is " + target : null;
         }
@@ -209,7 +222,7 @@ namespace Phone
             }
             lock (Dialogs.Shown)
                 foreach (Dialogs.Dialog dialog in Dialogs.Shown)
-                    screen.Append("[alert] ").Append(dialog.Title).Append(dialog.Message == null ? "" : ": " + OneLine(dialog.Message))
+                    screen.Append("[alert] ").Append(string.Join(": ", new[] { dialog.Title, dialog.Message }.Where(t => t != null).Select(OneLine)))
                         .Append("  ").AppendLine(string.Join(" ", dialog.Buttons.Select(b => "<" + b + ">")));
             if (takeReports)
                 foreach (string report in Hardware.TakeReports())
