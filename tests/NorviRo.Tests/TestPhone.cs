@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using com.ralsarix.ralsarix;
 using Phone;
 using RalsaRixServer;
@@ -44,6 +45,8 @@ namespace NorviRo.Tests
             while (Do("wait 0").Contains("[alert]"))
                 Do("back");
             App.Database?.Close();
+            // a new process starts with no recent tap
+            typeof(MainPage).GetField("lastClickTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddSeconds(-100));
             if (created)
                 MainLoop.Invoke(() => new App());
             else
@@ -65,15 +68,28 @@ namespace NorviRo.Tests
         public static void StartServer()
         {
             Server?.Dispose();
+            ServerLog = new StringWriter();
+            Server = new Server(Path.Combine(AppContext.BaseDirectory, "data.json"), FreePort(), TextWriter.Synchronized(ServerLog));
+            Environment.SetEnvironmentVariable("RALSARIX_URL", Server.Url);
+        }
+
+        public static int FreePort()
+        {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            ServerLog = new StringWriter();
-            Server = new Server(Path.Combine(AppContext.BaseDirectory, "data.json"), port, TextWriter.Synchronized(ServerLog));
-            Environment.SetEnvironmentVariable("RALSARIX_URL", Server.Url);
+            return port;
         }
 
         public static string Do(string command) => Touchscreen.Do(command);
+
+        /// <summary>A picture file for the camera.</summary>
+        public static string Picture()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "norviro-snap.png");
+            File.WriteAllBytes(path, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR4nGNgAAIAAAUAAXpeqz8AAAAASUVORK5CYII="));
+            return path;
+        }
     }
 }
