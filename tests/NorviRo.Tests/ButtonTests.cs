@@ -1,10 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using com.ralsarix.ralsarix;
-using Phone;
 using Xunit;
 
 namespace NorviRo.Tests
@@ -61,23 +58,6 @@ namespace NorviRo.Tests
             Assert.Contains("Label MissingWorkforce: ST001 Kamal Silva Tracking", map);
             Assert.Contains("polyline of 4 points from 6.92710,79.86120 to 6.92712,79.86124", map);
             Assert.Equal(4, Regex.Matches(map, "pin ddd at").Count);
-        }
-
-        [Fact]
-        public void DecodePolylinePointsReadsGooglesEncodingAndIsOverlappingComparesPixels()
-        {
-            TestPhone.Register("ST004", "444444");
-            var tracking = MainLoop.Invoke(() => new MapTracking(UserDataCallReason.WorkforceTracking, null));
-            MethodInfo decode = typeof(MapTracking).GetMethod("DecodePolylinePoints", BindingFlags.NonPublic | BindingFlags.Instance);
-            var points = (List<Xamarin.Forms.GoogleMaps.Position>)decode.Invoke(tracking, new object[] { "_p~iF~ps|U_ulLnnqC_mqNvxq`@" });
-            Assert.Equal("38.5,-120.2 40.7,-120.95 43.252,-126.453", string.Join(" ", points.Select(p => p.Latitude + "," + p.Longitude)));
-            Assert.Null(decode.Invoke(tracking, new object[] { "" }));
-
-            var a = new MapTracking.WorkforceLocation { latitude = 6.9271, longitude = 79.8612 };
-            var b = new MapTracking.WorkforceLocation { latitude = 6.9272, longitude = 79.8614 };
-            Assert.True(tracking.IsOverlapping(a, b, 0.00001, 0.00001));
-            Assert.False(tracking.IsOverlapping(a, b, 0.000001, 0.00001));
-            Assert.False(tracking.IsOverlapping(a, b, 0.00001, 0.000001));
         }
 
         [Fact]

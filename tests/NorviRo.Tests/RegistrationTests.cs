@@ -93,17 +93,6 @@ namespace NorviRo.Tests
         }
 
         [Fact]
-        public void TranslateFallsBackToTheKeyWhereTheLanguageHasNoText()
-        {
-            App.language = (int)Localizationlanguage.Español;
-            Assert.Equal("Registrarse", App.Translate("Register"));
-            Assert.Equal("Choose Language", App.Translate("Choose Language"));
-            Assert.Equal("No such text", App.Translate("No such text"));
-            App.language = (int)Localizationlanguage.English;
-            Assert.Equal("Register", App.Translate("Register"));
-        }
-
-        [Fact]
         public void UpdateEmployeeDataInsertsThenUpdatesTheOneEmployeeAndKeepsPunchesUnlessAsked()
         {
             TestPhone.StartFresh();

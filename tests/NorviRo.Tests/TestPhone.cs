@@ -31,6 +31,7 @@ namespace NorviRo.Tests
             StartServer();
             Hardware.Position = null;
             Hardware.Photos.Clear();
+            App.language = (int)Localizationlanguage.English;   // as a new process starts
             if (App.Database != null)
             {
                 App.Database.Close();
