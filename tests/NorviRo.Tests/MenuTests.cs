@@ -11,15 +11,15 @@ namespace NorviRo.Tests
         public void MenuShowsTheMapAboutAndTheBrowserPagesAndCancelDoesNothing()
         {
             TestPhone.Register("ST001", "111111");
-            TestPhone.Do("gps 6.9400 79.8700");
+            TestPhone.Do("gps 6.9102 79.8523");
             string sheet = TestPhone.Do("tap MenuButton");
             Assert.Contains("<Register Again> <Check Location on Map> <About> <Privacy Policy> <Review RalsaRix App> <Cancel>", sheet);
             Assert.DoesNotContain("[alert]", TestPhone.Do("answer Cancel"));
 
             TestPhone.Do("tap MenuButton");
             string map = TestPhone.Do("answer Check Location on Map");
-            Assert.Contains("Label Message: 1.7 kilometers away from nearest location.", map);
-            Assert.Contains("Label Address: NA", map);
+            Assert.Contains("Label Message: 40 meters away from nearest location.", map);
+            Assert.Contains("Label Address: Kollupitiya, Colombo, Western Province, 00300", map);
             Assert.DoesNotContain("MarkAttendance", map);
             Assert.Contains("== MainPage ==", TestPhone.Do("tap CloseAbout"));
 

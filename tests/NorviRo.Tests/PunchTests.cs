@@ -28,6 +28,7 @@ namespace NorviRo.Tests
             TestPhone.Do("wait 3");
             Assert.Contains("Label PunchButtonLabel: Check In", TestPhone.Restart());
             Assert.Equal("1 16,0 16", string.Join(",", TestPhone.Server.Punches.Select(p => p.InOut + " " + p.DistanceInMts)));
+            Assert.Equal("Acme House, Fort, Colombo, 42, York Street, Western Province, 00100", TestPhone.Server.Punches[0].Address);
         }
 
         [Fact]
@@ -45,7 +46,8 @@ namespace NorviRo.Tests
             TestPhone.Do("tap PunchButtonFrame");
             TestPhone.Do("tap MarkAttendance");
             TestPhone.Do("wait 3");
-            Assert.Equal(1112, TestPhone.Server.Punches.Single().DistanceInMts);
+            var punch = TestPhone.Server.Punches.Single();
+            Assert.Equal((1112, "NA"), (punch.DistanceInMts.Value, punch.Address));
         }
 
         [Fact]

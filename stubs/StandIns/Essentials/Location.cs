@@ -1,8 +1,10 @@
 // Stand-in for Xamarin.Essentials' location API (not the real library): Location with a real great-circle distance,
-// Geolocation answering with the position the phone user set (`gps LAT LON`), Geocoding that finds no placemark.
+// Geolocation answering with the position the phone user set (`gps LAT LON`), Geocoding that finds the nearest place
+// of places.json (beside this file, a handful of places near the server data's locations) within 300 m, else none.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
@@ -83,8 +85,20 @@ namespace Xamarin.Essentials
 
     public static class Geocoding
     {
-        /// <summary>No geocoding service here: no placemark is found for any position.</summary>
+        class Place : Placemark
+        {
+            public double Latitude { get; set; }
+            public double Longitude { get; set; }
+        }
+
+        static readonly List<Place> places = JsonSerializer.Deserialize<List<Place>>(
+            typeof(Geocoding).Assembly.GetManifestResourceStream("places.json"));
+
+        /// <summary>The place nearest to the position within 300 m, or no placemark where none is that near.</summary>
         public static Task<IEnumerable<Placemark>> GetPlacemarksAsync(double latitude, double longitude)
-            => Task.FromResult(Enumerable.Empty<Placemark>());
+        {
+            double Km(Place place) => Location.CalculateDistance(latitude, longitude, place.Latitude, place.Longitude, DistanceUnits.Kilometers);
+            return Task.FromResult<IEnumerable<Placemark>>(places.Where(place => Km(place) <= 0.3).OrderBy(Km).Take(1).ToList());
+        }
     }
 }
