@@ -99,7 +99,7 @@ namespace NorviRo.Tests
             TestPhone.Server.Dispose();
             TestPhone.Do("gps 6.9272 79.8613");
             TestPhone.Do("tap PunchButtonFrame");
-            TestPhone.Do("wait 3");
+            Assert.Matches(@"Label: Use Refresh icon above to retry upload of following saved punches\. / (\d\d-\w{3}-\d{4} )?\d\d:\d\d\n", TestPhone.Do("wait 3"));
             Assert.Equal("Network Error", RalsaRixDatabase.ExecuteString("Select Message From Messages"));
             Assert.Single(RalsaRixDatabase.ExecuteIntList("Select Id From Attendance"));
 
@@ -109,6 +109,7 @@ namespace NorviRo.Tests
             TestPhone.Do("wait 3");
             Assert.Empty(RalsaRixDatabase.ExecuteIntList("Select Id From Attendance"));
             Assert.Equal(0, TestPhone.Server.Punches.Single().InOut);
+            Assert.DoesNotContain("retry upload", TestPhone.Restart());
         }
 
         [Fact]

@@ -1213,6 +1213,12 @@ namespace com.ralsarix.ralsarix
         public void ShowMessages(bool animate)
         {
             Messages.Children.Clear();
+            // the punches that _UploadAttendance still sends, way points and tracking records left out
+            string savedPunches = "";
+            foreach (int id in RalsaRixDatabase.ExecuteIntList("SELECT Id FROM [Attendance] Where ((Error is null and Message is null) or RetryPostAttendance=1) and inout<>4 and inout<100 order by Id"))
+                savedPunches += "\n" + TimeToString(DateTime.Parse(RalsaRixDatabase.ExecuteString("SELECT time FROM [Attendance] Where Id=" + id.ToString())));
+            if (savedPunches != "")
+                ShowMessage(1, App.Translate("Use Refresh icon above to retry upload of following saved punches.") + savedPunches);
             foreach (int id in RalsaRixDatabase.ExecuteIntList("Select Id From Messages Order By Id Desc"))
             {
                 int type = RalsaRixDatabase.ExecuteInt("Select Type From Messages Where Id=" + id.ToString()).Value;
