@@ -48,6 +48,7 @@ namespace com.ralsarix.ralsarix.Tracking
                         Exception = ex,
                     };
                     Xamarin.Forms.MessagingCenter.Send(message, "LocationError");
+                    await Task.Delay(MainPage.UserData.wayPointsFrequencyInSeconds * 1000);
                 }
             }
         }

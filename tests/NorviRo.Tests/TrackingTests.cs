@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using com.ralsarix.ralsarix;
+using com.ralsarix.ralsarix.Messages;
+using Xamarin.Forms;
 using Xunit;
 
 namespace NorviRo.Tests
@@ -26,6 +28,20 @@ namespace NorviRo.Tests
             Assert.Equal(wayPoints, TestPhone.Server.Punches.Count(p => p.InOut == 4));
             Assert.Contains("Label TrackingMessage: Pause background location tracking", TestPhone.Do("tap Start background location tracking"));
             stop.Cancel();
+        }
+
+        [Fact]
+        public void AFailingRoundWaitsTheWayPointFrequencyBeforeTheNext()
+        {
+            TestPhone.Register("ST004", "444444");
+            int errors = 0;
+            MessagingCenter.Subscribe<LocationErrorMessage>(this, "LocationError", m => Interlocked.Increment(ref errors));
+            App.Database.Close();   // the phone's storage is gone: every round throws
+            using var stop = new CancellationTokenSource();
+            Task.Run(() => new com.ralsarix.ralsarix.Tracking.Location().Run(stop.Token));
+            Thread.Sleep(2000);
+            stop.Cancel();
+            Assert.InRange(errors, 1, 5);
         }
 
         [Fact]

@@ -65,6 +65,16 @@ namespace NorviRo.Tests
         }
 
         [Fact]
+        public void GridWithAReadonlyQueryOpensAndItsRuleTurnsAddOff()
+        {
+            TestPhone.Register("ST002", "222222");
+            MainPage.UserData.workPunchForm.workPunchFields.Find(f => f.fieldName == "Items").readonlyQuery = "{Follow-up Needed}=1";
+            TestPhone.Do("gps 6.9272 79.8613");
+            Assert.Contains("Button Add11: [Add Items]\n", TestPhone.Do("tap WorkPunchFrame"));
+            Assert.Contains("Button Add11: [Add Items] (disabled)", TestPhone.Do("tap 4"));
+        }
+
+        [Fact]
         public void ReadonlyQueryTakesNumbersBareTextQuotedAndRawInsideQuotes()
         {
             TestPhone.StartFresh();

@@ -551,6 +551,8 @@ namespace com.ralsarix.ralsarix
                         {
                             foreach (var subField in field.gridDetails.gridFields)
                             {
+                                if (subField.readonlyQuery == null)
+                                    continue;
                                 rq = subField.readonlyQuery;
                                 foreach (EvaluationField subField2 in MainPage.UserData.workPunchForm.workPunchFields)
                                 {
