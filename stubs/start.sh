@@ -5,11 +5,11 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 port=${RALSARIX_PORT:-5080}
 dotnet build stubs/RalsaRixServer/RalsaRixServer.csproj -nologo -v q >/dev/null
-dotnet build 002_NorriLioAndroid/NorriLio.Android.csproj -nologo -v q >/dev/null
+dotnet build NorriLio.Android/NorriLio.Android.csproj -nologo -v q >/dev/null
 dotnet stubs/RalsaRixServer/bin/Debug/net10.0/RalsaRixServer.dll "$port" > >(sed -u 's/^/[server] /') 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
 mkdir -p .phone
 export XDG_DOCUMENTS_DIR=$PWD/.phone RALSARIX_URL=http://127.0.0.1:$port
 sleep 1
-dotnet 002_NorriLioAndroid/bin/Debug/net10.0/NorriLio.Android.dll
+dotnet NorriLio.Android/bin/Debug/net10.0/NorriLio.Android.dll
