@@ -157,7 +157,7 @@ namespace com.ralsarix.ralsarix
         {
             PunchData punchData = new PunchData();
             punchData.location = location;
-            int io = 4;
+            int io = (int)PunchType.LocationTracking;
             DateTime Now = GetNetworkTime();
             SaveAttendance(punchData, Now, io);
             _UploadAttendance();
@@ -172,7 +172,7 @@ namespace com.ralsarix.ralsarix
             {
                 punchData.location = new Location();
                 punchData.location.Latitude = punchData.location.Longitude = 0;
-                io = 100;   // Ignore so that it doesn't upload and disturb UploadAttendance
+                io = (int)PunchType.LocationTrackingStopped;   // Ignore so that it doesn't upload and disturb UploadAttendance
             }
             else
             {
@@ -185,13 +185,13 @@ namespace com.ralsarix.ralsarix
                     {
                         var request = new GeolocationRequest(GeolocationAccuracy.Best, TimeSpan.FromSeconds(10));
                         punchData.location = await Geolocation.GetLocationAsync(request);
-                        io = 4;
+                        io = (int)PunchType.LocationTracking;
                     }
                     if (punchData.location == null)
                     {
                         punchData.location = new Location();
                         punchData.location.Latitude = punchData.location.Longitude = 0;
-                        io = 102;
+                        io = (int)PunchType.LocationTrackingNotFound;
                     }
                 }
                 catch (Exception ex)
@@ -202,11 +202,11 @@ namespace com.ralsarix.ralsarix
                     while (ex.InnerException != null) ex = ex.InnerException;
                     if (ex.GetType() == typeof(PermissionException))
                     {
-                        io = 101;
+                        io = (int)PunchType.LocationTrackingPermissionError;
                     }
                     else
                     {
-                        io = 102;
+                        io = (int)PunchType.LocationTrackingNotFound;
                     }
                 }
             }
@@ -370,7 +370,7 @@ namespace com.ralsarix.ralsarix
             {
                 if (punchData.location == null)
                 {
-                    if ((UserData.MobileAppFlags & 65536) != 0)
+                    if ((UserData.MobileAppFlags & (int)AttendanceFlags.LiveTrackingInBackground) != 0)
                     {
                         if (!DependencyService.Get<IIsDeveloperMode>().IsBackgroundRefreshEnabled())
                         {
@@ -435,15 +435,15 @@ namespace com.ralsarix.ralsarix
                             }
                             try
                             {
-                                Placemark null_placemark = (await Geocoding.GetPlacemarksAsync(punchData.location.Latitude, punchData.location.Longitude))?.FirstOrDefault();
-                                if (null_placemark != null)
+                                Placemark placemark = (await Geocoding.GetPlacemarksAsync(punchData.location.Latitude, punchData.location.Longitude))?.FirstOrDefault();
+                                if (placemark != null)
                                 {
-                                    punchData.geocodeAddress = null_placemark.FeatureName+ ", " + null_placemark.SubLocality + ", "
-                                        + null_placemark.Locality + ", "
-                                        + null_placemark.SubThoroughfare + ", "
-                                        + null_placemark.Thoroughfare + ", "
-                                        + null_placemark.AdminArea + ", "
-                                        +null_placemark.PostalCode;
+                                    punchData.geocodeAddress = placemark.FeatureName+ ", " + placemark.SubLocality + ", "
+                                        + placemark.Locality + ", "
+                                        + placemark.SubThoroughfare + ", "
+                                        + placemark.Thoroughfare + ", "
+                                        + placemark.AdminArea + ", "
+                                        +placemark.PostalCode;
                                     punchData.geocodeAddress = punchData.geocodeAddress.Replace("Unnamed Road,", ",");
                                     punchData.geocodeAddress = TrimWithComma(punchData.geocodeAddress);
                                 }
@@ -478,30 +478,30 @@ namespace com.ralsarix.ralsarix
                                     placesRequest.Headers.Add("X-Goog-FieldMask", "places.formattedAddress,places.displayName");
                                     placesRequest.Headers.Add("X-Goog-Api-Key", UserData.MapsAPIKey);
                                     placesRequest.Content = new StringContent(postDataText, Encoding.UTF8, "application/json");
-                                    Root place = new Root();
+                                    Root placesResponse = new Root();
                                     try
                                     {
                                         var response = await App.client.SendAsync(placesRequest);
                                         string placeJson = await response.Content.ReadAsStringAsync();
-                                        place = JsonConvert.DeserializeObject<Root>(placeJson);
+                                        placesResponse = JsonConvert.DeserializeObject<Root>(placeJson);
                                     }
                                     catch (Exception ex)
                                     {
-                                        place.error = new Error();
-                                        place.error.status = ex.Message;
+                                        placesResponse.error = new Error();
+                                        placesResponse.error.status = ex.Message;
                                     }
                                     Device.BeginInvokeOnMainThread(async () =>
                                     {
                                         List<string> Options = new List<string>();
-                                        if (place.error != null)
+                                        if (placesResponse.error != null)
                                         {
                                             Options.Add("Place Error\nNetwork Error\n");
                                         }
-                                        else if (place.places != null)
+                                        else if (placesResponse.places != null)
                                         {
-                                            foreach (var place1 in place.places)
+                                            foreach (var place in placesResponse.places)
                                             {
-                                                Options.Add(place1.displayName.text + "\n" + place1.formattedAddress + "\n");
+                                                Options.Add(place.displayName.text + "\n" + place.formattedAddress + "\n");
                                             }
                                         }
                                         Options.Add(punchData.geocodeAddress);
@@ -574,14 +574,13 @@ namespace com.ralsarix.ralsarix
                         if (fromMenu || punchData.nearestLocationDistance >= geoFenseInMeters)
                         {
                             if (!fromMenu &&
-                                (punchData.mobileAppFlags & 16384) != 0)
+                                (punchData.mobileAppFlags & (int)AttendanceFlags.RestrictOutofGeoFence) != 0)
                             {
                                 throw new Exception("Punch out of geo fence. (" + punchData.nearestLocationDistance.ToString() + "> " + geoFenseInMeters.ToString() + " mts)");
                             }
                             Device.BeginInvokeOnMainThread(async () =>
                             {
-                                NavigationPage va =new NavigationPage(new ShowMap(punchData, nearestLocation, fromMenu, buttonDetails));
-                                await Navigation.PushModalAsync(va);
+                                await Navigation.PushModalAsync(new NavigationPage(new ShowMap(punchData, nearestLocation, fromMenu, buttonDetails)));
                             });
 
 
@@ -593,14 +592,14 @@ namespace com.ralsarix.ralsarix
                     GetPunch(fromMenu, buttonDetails, punchData);
                     return;
                 }
-                if ((punchData.mobileAppFlags & 2048) != 0)     // Punch selfie
+                if ((punchData.mobileAppFlags & (int)AttendanceFlags.PunchSnap) != 0)     // Punch selfie
                 {
                     if (!CrossMedia.Current.IsCameraAvailable || !CrossMedia.Current.IsTakePhotoSupported)
                     {
                         Terminate(App.Translate("No Camera available to take a mandatory Punch Snap."));
                         return;
                     }
-                    punchData.mobileAppFlags &= ~2048;
+                    punchData.mobileAppFlags &= ~(int)AttendanceFlags.PunchSnap;
                     Device.BeginInvokeOnMainThread(async () =>
                     {
                         string snapType = "Punch Snap";
@@ -632,12 +631,12 @@ namespace com.ralsarix.ralsarix
                             if (punchData.imageBytes == null) punchData.imageBytes = "x'";
                             punchData.imageBytes += RalsaRixDatabase.ByteArrayToHex(ImageBytes);
 
-                            if ((punchData.mobileAppFlags & 0x40000) != 0)  // Odometer Snap
+                            if ((punchData.mobileAppFlags & (int)AttendanceFlags.OdometerSnap) != 0)  // Odometer Snap
                             {
                                 punchData.imageBytes += "0001027865982367A0B7D0FCBB9A56";
                                 snapType = "Odometer Snap";
                                 await DisplayAlert(null, "Please take a " + snapType, "Continue");
-                                punchData.mobileAppFlags &= ~0x40000;
+                                punchData.mobileAppFlags &= ~(int)AttendanceFlags.OdometerSnap;
                             }
                             else
                             {
@@ -651,8 +650,7 @@ namespace com.ralsarix.ralsarix
                 }
                 if (punchData.getWorkPunch && punchData.workPunchRemarks == null)
                 {
-                    NavigationPage wp = new NavigationPage(new WorkPunch(punchData));
-                    await Navigation.PushModalAsync(wp);
+                    await Navigation.PushModalAsync(new NavigationPage(new WorkPunch(punchData)));
                     return;
                 }
 
@@ -662,17 +660,17 @@ namespace com.ralsarix.ralsarix
                     {
                         if (!punchData.getWorkPunch && GetLocationTracking())
                         {
-                            RalsaRixDatabase.ExecuteNonQuery("Update SetupData Set LocationTracking=" + 0.ToString());
+                            RalsaRixDatabase.ExecuteNonQuery("Update SetupData Set LocationTracking=0");
                         }
                         else
                         {
                             if (LocationTrackingEnabled())
                             {
-                                RalsaRixDatabase.ExecuteNonQuery("Update SetupData Set LocationTracking=" + 1.ToString());
+                                RalsaRixDatabase.ExecuteNonQuery("Update SetupData Set LocationTracking=1");
                             }
                             else
                             {
-                                RalsaRixDatabase.ExecuteNonQuery("Update SetupData Set LocationTracking=" + 0.ToString());
+                                RalsaRixDatabase.ExecuteNonQuery("Update SetupData Set LocationTracking=0");
                             }
                         }
                         UpdateLocationTrackingStatus();
@@ -702,8 +700,8 @@ namespace com.ralsarix.ralsarix
                     });
                     return;
                 }
-                int io = inOut ? 0 : 1;
-                if (punchData.workPunchRemarks != null) io = 2;
+                int io = inOut ? (int)InOutStatus.CheckOut : (int)InOutStatus.CheckIn;
+                if (punchData.workPunchRemarks != null) io = (int)PunchType.WorkPunch;
                 SaveAttendance(punchData, Now, io);
 
                 ActivateTimer();
@@ -725,7 +723,7 @@ namespace com.ralsarix.ralsarix
         }
 
         public static bool LocationTrackingEnabled() {
-            return ((MainPage.UserData.MobileAppFlags & 65536) != 0) && MainPage.UserData.wayPointsFrequencyInSeconds != 999999999;
+            return ((MainPage.UserData.MobileAppFlags & (int)AttendanceFlags.LiveTrackingInBackground) != 0) && MainPage.UserData.wayPointsFrequencyInSeconds != 999999999;
         }
 
         public static string TrimWithComma(string geocodeAddress)
@@ -833,12 +831,12 @@ namespace com.ralsarix.ralsarix
 
         public void LaunchWebView(string url, string title, string data, int refreshUI)
         {
-            NavigationPage war = new NavigationPage(new WebViewPage(url, title, data, refreshUI));
+            NavigationPage navigationPage = new NavigationPage(new WebViewPage(url, title, data, refreshUI));
             if ( UserData.BrandButtonColor != null)
             {
-                war.BarBackgroundColor = Color.FromHex(UserData.BrandButtonColor);
+                navigationPage.BarBackgroundColor = Color.FromHex(UserData.BrandButtonColor);
             }
-            Navigation.PushModalAsync(war);
+            Navigation.PushModalAsync(navigationPage);
         }
 
         public static async Task LaunchBrowser(string url)
@@ -891,7 +889,7 @@ namespace com.ralsarix.ralsarix
         {
             try
             {
-                string lmap = App.Translate("Check Location on Map");
+                string checkLocationOnMap = App.Translate("Check Location on Map");
                 string registerAgain = App.Translate("Register Again");
                 string About = App.Translate("About");
                 string OTP = App.Translate("Generate OTP");
@@ -900,12 +898,12 @@ namespace com.ralsarix.ralsarix
                 List<string> Options = new List<string>
                 {
                     registerAgain,
-                    lmap,
+                    checkLocationOnMap,
                     About,
                     PrivacyPolicy,
                     ReviewApp
                 };
-                if (UserData.CompanyId == 2 || (UserData.MobileAppFlags & 32768)!=0)
+                if (UserData.CompanyId == 2 || (UserData.MobileAppFlags & (int)AttendanceFlags.OTPLogin)!=0)
                     Options.Add(OTP);
                 string action = await DisplayActionSheet(App.Translate("Choose Option"), App.Translate("Cancel"), null, Options.ToArray());
                 if (action == registerAgain)
@@ -921,7 +919,7 @@ namespace com.ralsarix.ralsarix
                     totp= totp.Substring(0,4)+ " " + totp.Substring(4);
                     ShowMessage(2, totp);
                 }
-                else if (action == lmap)
+                else if (action == checkLocationOnMap)
                 {
                     ShowMessages(false);
                     GetPunch(true, null, new PunchData());
@@ -1001,7 +999,7 @@ namespace com.ralsarix.ralsarix
 
         public async Task<bool> GetLocationPermission()
         {
-            if ((UserData.MobileAppFlags & 65536) != 0)
+            if ((UserData.MobileAppFlags & (int)AttendanceFlags.LiveTrackingInBackground) != 0)
             {
                 if (await Permissions.CheckStatusAsync<Permissions.LocationAlways>() != Xamarin.Essentials.PermissionStatus.Granted)
                 {
@@ -1247,16 +1245,16 @@ namespace com.ralsarix.ralsarix
             container.Padding = 2;
             container.MinimumHeightRequest = 50;
 
-            Frame typebr = new Frame();
-            typebr.WidthRequest = typebr.MinimumWidthRequest  = 40;
-            typebr.HeightRequest = 40;
-            typebr.Margin = 5;
-            typebr.HasShadow = false;
-            typebr.CornerRadius = 20;
-            typebr.BackgroundColor = Color.FromHex("#007bff");
-            typebr.Padding = 0;
-            typebr.HorizontalOptions = typebr.VerticalOptions = LayoutOptions.Center;
-            container.Children.Add(typebr);
+            Frame typeFrame = new Frame();
+            typeFrame.WidthRequest = typeFrame.MinimumWidthRequest  = 40;
+            typeFrame.HeightRequest = 40;
+            typeFrame.Margin = 5;
+            typeFrame.HasShadow = false;
+            typeFrame.CornerRadius = 20;
+            typeFrame.BackgroundColor = Color.FromHex("#007bff");
+            typeFrame.Padding = 0;
+            typeFrame.HorizontalOptions = typeFrame.VerticalOptions = LayoutOptions.Center;
+            container.Children.Add(typeFrame);
 
             Label label = new Label();
             label.HorizontalOptions = label.VerticalOptions = LayoutOptions.Center;
@@ -1277,19 +1275,19 @@ namespace com.ralsarix.ralsarix
             }
             label.FontFamily = Constants.fontAwsomeName;
             label.FontSize = (double)new FontSizeConverter().ConvertFromInvariantString("Medium");
-            typebr.Content = label;
+            typeFrame.Content = label;
 
 
             StackLayout vertical = new StackLayout();
             vertical.Orientation = StackOrientation.Vertical;
             vertical.VerticalOptions = LayoutOptions.Center;
             container.Children.Add(vertical);
-            Label label2 = new Label();
-            label2.TextColor = GetTypeColor(Type);
-            label2.Text = message;
-            label2.FontSize = (double)new FontSizeConverter().ConvertFromInvariantString("Medium");
-            label2.FontAttributes = FontAttributes.Bold;
-            vertical.Children.Add(label2);
+            Label messageLabel = new Label();
+            messageLabel.TextColor = GetTypeColor(Type);
+            messageLabel.Text = message;
+            messageLabel.FontSize = (double)new FontSizeConverter().ConvertFromInvariantString("Medium");
+            messageLabel.FontAttributes = FontAttributes.Bold;
+            vertical.Children.Add(messageLabel);
 
             Messages.Children.Add(frame);
 
@@ -1369,7 +1367,7 @@ namespace com.ralsarix.ralsarix
                     TrackingMessage.TextColor = Color.FromHex("#dc3545");
                     MessagingCenter.Send(new StartServiceMessage(), "ServiceStarted");
                 }
-                else if (UserData.InOutStatus != 1)
+                else if (UserData.InOutStatus != (int)InOutStatus.CheckIn)
                 {
                     TrackingMessage.Text = "Start background location tracking";
                     TrackingMessageHelp.Text = "every " + UserData.wayPointsFrequencyInSeconds + " seconds. Tracking will stop automatically on out of shift, leave or holiday.";
@@ -1503,8 +1501,8 @@ namespace com.ralsarix.ralsarix
                     string geoFenceRemarks = RalsaRixDatabase.ExecuteString("SELECT GeoFenceRemarks FROM [Attendance] Where Id=" + id.ToString());
                     int? distanceInMts = RalsaRixDatabase.ExecuteInt("SELECT DistanceInMts FROM [Attendance] Where Id=" + id.ToString());
                     int? io = RalsaRixDatabase.ExecuteInt("SELECT inout FROM [Attendance] Where Id=" + id.ToString());
-                    if (io == 4) vibrate = true;
-                    if (io >= 100) playSound = false;
+                    if (io == (int)PunchType.LocationTracking) vibrate = true;
+                    if (io >= (int)PunchType.LocationTrackingStopped) playSound = false;
                     byte[] data = RalsaRixDatabase.ExecuteByteArray("SELECT PunchSnap FROM [Attendance] Where Id=" + id.ToString());
 
                     string url = App.GetRalsaRixURL()
@@ -1543,7 +1541,7 @@ namespace com.ralsarix.ralsarix
                         postAttendanceInOutResponse.Error = null;
                         postAttendanceInOutResponse = JsonConvert.DeserializeObject<PostAttendanceInOutResponse>(RegistrationOTP.GetResponse(url, workPunchRemarks, 30, data));
 
-                        if (postAttendanceInOutResponse.validateURLResponse != null && postAttendanceInOutResponse.validateURLResponse.Error == null && io != 4)
+                        if (postAttendanceInOutResponse.validateURLResponse != null && postAttendanceInOutResponse.validateURLResponse.Error == null && io != (int)PunchType.LocationTracking)
                         {
                             UserData = postAttendanceInOutResponse.validateURLResponse;
                             UpdateUserData();
@@ -1586,7 +1584,7 @@ namespace com.ralsarix.ralsarix
                         }
                         else
                         {
-                            if (io < 100 && io!=4)
+                            if (io < (int)PunchType.LocationTrackingStopped && io != (int)PunchType.LocationTracking)
                             {
                                 SaveMessage(TimeToString(DateTime.Parse(time)) + " " + postAttendanceInOutResponse.Message, 2, false);
                             }
@@ -1618,9 +1616,9 @@ namespace com.ralsarix.ralsarix
             {
                 var options = from t in UserData.buttonDetails where t.ButtonGroup == buttonTapped.ButtonGroup select t.ButtonName;
                 var action= await DisplayActionSheet(App.Translate("Choose Option"), App.Translate("Cancel"), null, options.ToArray());
-                ButtonDetails button2 = UserData.buttonDetails.Find(t => t.ButtonName == action);
-                if (button2 == null) return;
-                buttonTapped = button2;
+                ButtonDetails chosenButton = UserData.buttonDetails.Find(t => t.ButtonName == action);
+                if (chosenButton == null) return;
+                buttonTapped = chosenButton;
             }
             ShowMessages(false);
             ChangePage(false);
@@ -1655,8 +1653,8 @@ namespace com.ralsarix.ralsarix
                         }
                         try
                         {
-                            var wl = MainPage.UserData.WorkforceLocations.Find(t => (t.StaffId + " " + t.EmployeeName) == selection);
-                            MainPage.UserData.IndividualEmployeeId = wl.EmployeeId;
+                            var individual = MainPage.UserData.WorkforceLocations.Find(t => (t.StaffId + " " + t.EmployeeName) == selection);
+                            MainPage.UserData.IndividualEmployeeId = individual.EmployeeId;
                             SetActivityMessage(3, "Collecting Location...");
                             await Task.Run(() =>
                             {
@@ -1671,8 +1669,7 @@ namespace com.ralsarix.ralsarix
                                         ShowMessages(false);
                                         return;
                                     }
-                                    NavigationPage ip =new NavigationPage(new MapTracking(UserDataCallReason.IndividualTracking, wl.StaffId+" "+wl.EmployeeName));
-                                    await Navigation.PushModalAsync(ip);
+                                    await Navigation.PushModalAsync(new NavigationPage(new MapTracking(UserDataCallReason.IndividualTracking, individual.StaffId+" "+individual.EmployeeName)));
                                 });
                             });
 
@@ -1747,8 +1744,7 @@ namespace com.ralsarix.ralsarix
                                 {
                                     if (buttonDetails.Id == -1)
                                     {
-                                        NavigationPage ip = new NavigationPage(new MapTracking(UserDataCallReason.WorkforceTracking,null));
-                                        await Navigation.PushModalAsync(ip);
+                                        await Navigation.PushModalAsync(new NavigationPage(new MapTracking(UserDataCallReason.WorkforceTracking,null)));
                                     }
 
                                 }

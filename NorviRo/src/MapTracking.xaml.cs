@@ -43,7 +43,7 @@ namespace com.ralsarix.ralsarix
 			{
 				MissingWorkforce.Text = "Workforce Tracking";
 			}
-			map.CameraIdled += Map_PropertyChanged;
+			map.CameraIdled += Map_CameraIdled;
 		}
 		
 		private List<Position> DecodePolylinePoints(string encodedPoints)
@@ -157,16 +157,16 @@ namespace com.ralsarix.ralsarix
 
 		private Xamarin.Forms.Color ContrastColor(Xamarin.Forms.Color color)
 		{			
-			int d = 0;
+			int shade = 0;
 
 			// Counting the perceptive luminance - human eye favors green color... 
-			double a = (0.299 * color.R) + (0.587 * color.G) + (0.114 * color.B);			
-			if (a > 0.5)
-				d = 0; // bright colors - black font
+			double luminance = (0.299 * color.R) + (0.587 * color.G) + (0.114 * color.B);			
+			if (luminance > 0.5)
+				shade = 0; // bright colors - black font
 			else
-				d = 255; // dark colors - white font
+				shade = 255; // dark colors - white font
 
-			return new Xamarin.Forms.Color(d, d, d);
+			return new Xamarin.Forms.Color(shade, shade, shade);
 		}
 
 		public SKBitmap CreateIcon(List<string> labels, List<string> backgrounds, out double maxPinWidth, bool isCluster, float textHeight)
@@ -257,13 +257,13 @@ namespace com.ralsarix.ralsarix
 
                         SKRect background = new SKRect(x, y, x + (int)width + textPadding * 2, y + textHeight + textPadding * 2);
 
-                        var tt = Xamarin.Forms.Color.FromHex(backgrounds[index]);
-                        pointerPaint.Color = new SKColor((byte)(tt.R * 255), (byte)(tt.G * 255), (byte)(tt.B * 255));
+                        var backgroundColor = Xamarin.Forms.Color.FromHex(backgrounds[index]);
+                        pointerPaint.Color = new SKColor((byte)(backgroundColor.R * 255), (byte)(backgroundColor.G * 255), (byte)(backgroundColor.B * 255));
 
                         canvas.DrawRect(background, pointerPaint);
 
-                        var tt2 = ContrastColor(tt);
-                        pointerPaint.Color = new SKColor((byte)(tt2.R * 255), (byte)(tt2.G * 255), (byte)(tt2.B * 255));
+                        var textColor = ContrastColor(backgroundColor);
+                        pointerPaint.Color = new SKColor((byte)(textColor.R * 255), (byte)(textColor.G * 255), (byte)(textColor.B * 255));
 
                         canvas.DrawText(label, x + textPadding, y + 40, pointerPaint);
 
@@ -304,20 +304,19 @@ namespace com.ralsarix.ralsarix
 			Position TopPoint = span.NearRight;
 			Position BottomPoint = span.NearLeft;
 
-			double DistancetToLeftPoint = Location.CalculateDistance((RightPoint.Latitude + TopPoint.Latitude) / 2, (RightPoint.Longitude + TopPoint.Longitude) / 2, (LeftPoint.Latitude + BottomPoint.Latitude) / 2, (LeftPoint.Longitude + BottomPoint.Longitude) / 2, DistanceUnits.Kilometers);
-			double DistancetToLeftPointSum = Location.CalculateDistance((RightPoint.Latitude + TopPoint.Latitude) / 2, (RightPoint.Longitude + TopPoint.Longitude) / 2, (LeftPoint.Latitude + BottomPoint.Latitude) / 2, (LeftPoint.Longitude + BottomPoint.Longitude) / 2, DistanceUnits.Kilometers);
-			if (DistancetToLeftPoint > DistancetToLeftPointSum)
-				return DistancetToLeftPoint / 1000 / 2;
+			double DistanceToLeftPoint = Location.CalculateDistance((RightPoint.Latitude + TopPoint.Latitude) / 2, (RightPoint.Longitude + TopPoint.Longitude) / 2, (LeftPoint.Latitude + BottomPoint.Latitude) / 2, (LeftPoint.Longitude + BottomPoint.Longitude) / 2, DistanceUnits.Kilometers);
+			double DistanceToLeftPointSum = Location.CalculateDistance((RightPoint.Latitude + TopPoint.Latitude) / 2, (RightPoint.Longitude + TopPoint.Longitude) / 2, (LeftPoint.Latitude + BottomPoint.Latitude) / 2, (LeftPoint.Longitude + BottomPoint.Longitude) / 2, DistanceUnits.Kilometers);
+			if (DistanceToLeftPoint > DistanceToLeftPointSum)
+				return DistanceToLeftPoint / 1000 / 2;
 			else
-				return DistancetToLeftPointSum / 1000 / 2;
+				return DistanceToLeftPointSum / 1000 / 2;
 		}
 
 		///<summary>This method places icons for clustered locations.</summary>
-		public void Map_PropertyChanged(object sender, EventArgs e)
+		public void Map_CameraIdled(object sender, EventArgs e)
 		{
 			bool firstUpdate = lastSpan == null;
 			
-            CustomMap map = (CustomMap)this.map;
             var newSpan = map.Region;
             double minLat, minLon, maxLat, maxLon;
             float labelHeight;
@@ -438,7 +437,7 @@ namespace com.ralsarix.ralsarix
 			{
 				SKRect size = new SKRect();
 				pointerPaint.MeasureText("Ag", ref size);
-				labelHeight = (float)size.Height;				
+				labelHeight = size.Height;				
 			}
 
 			foreach (WorkforceLocation locationData in clusterLocations)

@@ -122,7 +122,7 @@ namespace com.ralsarix.ralsarix
 
             if(validateURLResponse.buttonDetails!=null){
                if(validateURLResponse.buttonDetails.Find(t=>t.Id==4)!=null){
-                  validateURLResponse.MobileAppFlags|=8192;
+                  validateURLResponse.MobileAppFlags|=(int)MobileAppFlags.ShowGroupPunch;
                }
             }
             if(Id==null){

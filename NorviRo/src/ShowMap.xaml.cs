@@ -83,10 +83,10 @@ namespace com.ralsarix.ralsarix
             foreach (LocationDetail location in locations)
             {
 				var coords = location.locationCoordinates.Split(',');
-				var longitude = double.Parse(coords[0]);
-				var lattitude = double.Parse(coords[1]);
+				var latitude = double.Parse(coords[0]);
+				var longitude = double.Parse(coords[1]);
 
-				if (longitude != 0.0 || lattitude != 0.0)
+				if (latitude != 0.0 || longitude != 0.0)
 				{
 					if (nearestLocation != null && location.locationId == nearestLocation.locationId)
 					{
@@ -94,7 +94,7 @@ namespace com.ralsarix.ralsarix
                         {
 							geoCircle = new XFormsCircle
 							{
-								Center = new XFormsPosition(longitude, lattitude),
+								Center = new XFormsPosition(latitude, longitude),
 								Radius = new XFormsDistance(geoFenseInMeters.Value),
 								StrokeColor = Xamarin.Forms.Color.FromHex("#8800FF"),
 								StrokeWidth = 2,
@@ -106,7 +106,7 @@ namespace com.ralsarix.ralsarix
 					map.Pins.Add(new XFormsPin
 					{
 						Label = location.locationName,
-						Position = new XFormsPosition(longitude, lattitude),
+						Position = new XFormsPosition(latitude, longitude),
 						Type = XFormsPinType.Place
 					});
                 }

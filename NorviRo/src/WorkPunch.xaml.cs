@@ -48,7 +48,7 @@ namespace com.ralsarix.ralsarix
 
                 foreach (var field in MainPage.UserData.workPunchForm.workPunchFields)
                 {
-                    if (field.fieldType == 11)
+                    if (field.fieldType == (int)PMSFieldType.Grid)
                     {
                         if (field.gridDetails.gridFields.Count == 0)
                             continue;
@@ -276,14 +276,14 @@ namespace com.ralsarix.ralsarix
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                bool s = true;
+                bool exit = true;
                 if (WorkPunchRemarks.Text != null && WorkPunchRemarks.Text.Length > 0)
                 {
-                    s = await DisplayAlert("Alert!",
+                    exit = await DisplayAlert("Alert!",
                     "Do you really want to exit?",
                         "Yes", "No");
                 }
-                if (s == true)
+                if (exit)
                 {
                     MainPage.RefreshUI = 2;
                     await Navigation.PopModalAsync();
@@ -307,13 +307,13 @@ namespace com.ralsarix.ralsarix
                     }
                     field.gridDetails.Values = new List<List<string>>();
                     Label errorField = null;
-                    foreach (View fantasy in EvaluationForm.Children)
+                    foreach (View child in EvaluationForm.Children)
                     {
-                        if (fantasy.AutomationId == ("Error" + field.componentId.ToString()))
+                        if (child.AutomationId == ("Error" + field.componentId.ToString()))
                         {
-                            errorField = (Label)fantasy;
+                            errorField = (Label)child;
                         }
-                        else if (fantasy.AutomationId == field.componentId.ToString())
+                        else if (child.AutomationId == field.componentId.ToString())
                         {
                             List<string> row = new List<string>();
                             field.gridDetails.Values.Add(row);
@@ -321,7 +321,7 @@ namespace com.ralsarix.ralsarix
                             if (subFields)
                                 foreach (EvaluationField subField in field.gridDetails.gridFields)
                                 {
-                                    if (ValidateField(((StackLayout)((Frame)fantasy).Content).Children, subField, checkRequired))
+                                    if (ValidateField(((StackLayout)((Frame)child).Content).Children, subField, checkRequired))
                                         error = true;
                                     row.Add(subField.Value);
                                     subField.Value = null;
@@ -535,7 +535,7 @@ namespace com.ralsarix.ralsarix
                     field.readonlyField = false;
                     if (field.readonlyQuery != null)
                     {
-                        string rq = field.readonlyQuery;
+                        string readonlyQuery = field.readonlyQuery;
                         foreach (EvaluationField subField in MainPage.UserData.workPunchForm.workPunchFields)
                         {
                             string val = subField.Value;
@@ -543,9 +543,9 @@ namespace com.ralsarix.ralsarix
                                 val = subField.pickoneDetails.options.Find(t => t.Id == int.Parse(val)).Value;
                             if (val == null && subField.fieldType == (int)PMSFieldType.Checkbox)
                                 val = "0";
-                            rq = FillReadonlyQuery(rq, "{" + subField.fieldName + "}", val);
+                            readonlyQuery = FillReadonlyQuery(readonlyQuery, "{" + subField.fieldName + "}", val);
                         }
-                        field.readonlyField = (RalsaRixDatabase.ExecuteInt("Select " + rq) ?? 0) == 1;
+                        field.readonlyField = (RalsaRixDatabase.ExecuteInt("Select " + readonlyQuery) ?? 0) == 1;
 
                         if (field.fieldType == (int)PMSFieldType.Grid)
                         {
@@ -553,7 +553,7 @@ namespace com.ralsarix.ralsarix
                             {
                                 if (subField.readonlyQuery == null)
                                     continue;
-                                rq = subField.readonlyQuery;
+                                readonlyQuery = subField.readonlyQuery;
                                 foreach (EvaluationField subField2 in MainPage.UserData.workPunchForm.workPunchFields)
                                 {
                                     string val = subField2.Value;
@@ -561,9 +561,9 @@ namespace com.ralsarix.ralsarix
                                         val = subField2.pickoneDetails.options.Find(t => t.Id == int.Parse(val)).Value;
                                     if (val == null && subField2.fieldType == (int)PMSFieldType.Checkbox)
                                         val = "0";
-                                    rq = FillReadonlyQuery(rq, "{" + subField2.fieldName + "}", val);
+                                    readonlyQuery = FillReadonlyQuery(readonlyQuery, "{" + subField2.fieldName + "}", val);
                                 }
-                                subField.readonlyField = (RalsaRixDatabase.ExecuteInt("Select " + rq) ?? 0) == 1;
+                                subField.readonlyField = (RalsaRixDatabase.ExecuteInt("Select " + readonlyQuery) ?? 0) == 1;
 
                             }
                         }
@@ -621,7 +621,7 @@ namespace com.ralsarix.ralsarix
                     {
                         if (ValidateWorkPunch(true))
                             return;
-                        punchData.workPunchRemarks = "kdkddkmdmdklm" + JsonConvert.SerializeObject(MainPage.UserData.workPunchForm);
+                        punchData.workPunchRemarks = ValidateURLResponse.QuerySeperator + JsonConvert.SerializeObject(MainPage.UserData.workPunchForm);
                     }
                 }
                 else
