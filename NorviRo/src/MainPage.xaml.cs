@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -429,7 +430,7 @@ namespace com.ralsarix.ralsarix
                             });
                             if (punchData.location.IsFromMockProvider)
                             {
-                                SetActivityMessage(2, null);
+                                Device.BeginInvokeOnMainThread(() => SetActivityMessage(2, null));
                                 Terminate(App.Translate("Its a mock location."));
                                 return;
                             }
@@ -467,8 +468,8 @@ namespace com.ralsarix.ralsarix
   ""locationRestriction"": {
     ""circle"": {
       ""center"": {
-        ""latitude"": "+punchData.location.Latitude.ToString()+@",
-        ""longitude"": "+punchData.location.Longitude.ToString()+@"
+        ""latitude"": "+punchData.location.Latitude.ToString(CultureInfo.InvariantCulture)+@",
+        ""longitude"": "+punchData.location.Longitude.ToString(CultureInfo.InvariantCulture)+@"
         },
       ""radius"": "+UserData.PlaceRadius.ToString()+@"
     }
@@ -506,7 +507,7 @@ namespace com.ralsarix.ralsarix
                                         }
                                         Options.Add(punchData.geocodeAddress);
                                         string action = await DisplayActionSheet(App.Translate("Choose Place"), App.Translate("Cancel"), null, Options.ToArray());
-                                        if (action==null || action=="Cancel" || action.StartsWith("Place Error"))
+                                        if (action==null || action==App.Translate("Cancel") || action.StartsWith("Place Error"))
                                         {
                                             SetActivityMessage(2, null);
                                             Terminate(App.Translate("No address choosen."));
@@ -559,8 +560,8 @@ namespace com.ralsarix.ralsarix
                         foreach (var location in locations)
                         {
                             var locationCoordinates = location.locationCoordinates.Split(',');
-                            double latitude2 = Double.Parse(locationCoordinates[0]);
-                            double longitude2 = Double.Parse(locationCoordinates[1]);
+                            double latitude2 = Double.Parse(locationCoordinates[0], CultureInfo.InvariantCulture);
+                            double longitude2 = Double.Parse(locationCoordinates[1], CultureInfo.InvariantCulture);
                             if (latitude2 != 0.0 || longitude2 != 0.0)
                             {
                                 double distanceFromThisLocation = Math.Round(punchData.location.CalculateDistance(latitude2, longitude2, DistanceUnits.Kilometers) * 1000);
@@ -685,8 +686,8 @@ namespace com.ralsarix.ralsarix
                         + "&EmployeeId=" + UserData.EmployeeId
                         + "&CompanyId=" + UserData.CompanyId
                         + "&AccessToken=" + UserData.AccessToken
-                        + "&Latitude=" + punchData.location.Latitude
-                        + "&Longitude=" + punchData.location.Longitude
+                        + "&Latitude=" + punchData.location.Latitude.ToString(CultureInfo.InvariantCulture)
+                        + "&Longitude=" + punchData.location.Longitude.ToString(CultureInfo.InvariantCulture)
                         + "&Time=" + Now.Ticks.ToString();
                     if (punchData.geocodeAddress != null)
                     {
@@ -744,8 +745,8 @@ namespace com.ralsarix.ralsarix
                 {
                     RalsaRixDatabase.ExecuteNonQuery(@"
           Insert into Attendance(latitude1,longitude1,time,inout,WorkPunchRemarks,PunchSnap,Address,QRCode,GeoFenceRemarks,GroupPunch,DistanceInMts) 
-          Values('" + punchData.location.Latitude + "','"
-          + punchData.location.Longitude
+          Values('" + punchData.location.Latitude.ToString(CultureInfo.InvariantCulture) + "','"
+          + punchData.location.Longitude.ToString(CultureInfo.InvariantCulture)
           + "','" + punchTime.AddHours(5).AddMinutes(30).ToString("yyyy-MM-dd HH:mm:ss") + "'," + io
           + "," + (punchData.workPunchRemarks == null ? "null" : ("'" + RalsaRixDatabase.EscapeSQLString(punchData.workPunchRemarks) + "'"))
           + "," + (punchData.imageBytes ?? "null")
@@ -922,6 +923,7 @@ namespace com.ralsarix.ralsarix
                 else if (action == checkLocationOnMap)
                 {
                     ShowMessages(false);
+                    groupPunch = false;
                     GetPunch(true, null, new PunchData());
                 }
                 else if (action == ReviewApp)
@@ -1127,7 +1129,7 @@ namespace com.ralsarix.ralsarix
         }
         public static string DistanceToString(int meters)
         {
-            if (meters >= 10000) return (meters/10000 * 10).ToString() + " kilometers";
+            if (meters >= 10000) return (meters / 1000).ToString() + " kilometers";
             if (meters >= 1000) return ((double) meters / 1000).ToString("N1") + " kilometers";
             return meters.ToString() + " meters";
         }

@@ -72,7 +72,7 @@ namespace com.ralsarix.ralsarix
                             Icon = BitmapDescriptorFactory.FromBundle("markerCircle")
                         });
 
-                        map.MoveToRegion(MapSpan.FromCenterAndRadius(new Position(location.Latitude, location.Longitude), Distance.FromMeters(Math.Max(nearestLocationDistance * 2, 500))));
+                        map.MoveToRegion(MapSpan.FromCenterAndRadius(new Position(location.Latitude, location.Longitude), Distance.FromMeters(nearestLocationDistance == 9999999999d ? 500 : Math.Max(nearestLocationDistance * 2, 500))));
                     }
 
                     if (circle != null)

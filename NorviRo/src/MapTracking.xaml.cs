@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 
@@ -305,7 +306,7 @@ namespace com.ralsarix.ralsarix
 			Position BottomPoint = span.NearLeft;
 
 			double DistanceToLeftPoint = Location.CalculateDistance((RightPoint.Latitude + TopPoint.Latitude) / 2, (RightPoint.Longitude + TopPoint.Longitude) / 2, (LeftPoint.Latitude + BottomPoint.Latitude) / 2, (LeftPoint.Longitude + BottomPoint.Longitude) / 2, DistanceUnits.Kilometers);
-			double DistanceToLeftPointSum = Location.CalculateDistance((RightPoint.Latitude + TopPoint.Latitude) / 2, (RightPoint.Longitude + TopPoint.Longitude) / 2, (LeftPoint.Latitude + BottomPoint.Latitude) / 2, (LeftPoint.Longitude + BottomPoint.Longitude) / 2, DistanceUnits.Kilometers);
+			double DistanceToLeftPointSum = Location.CalculateDistance((RightPoint.Latitude + LeftPoint.Latitude) / 2, (RightPoint.Longitude + LeftPoint.Longitude) / 2, (TopPoint.Latitude + BottomPoint.Latitude) / 2, (TopPoint.Longitude + BottomPoint.Longitude) / 2, DistanceUnits.Kilometers);
 			if (DistanceToLeftPoint > DistanceToLeftPointSum)
 				return DistanceToLeftPoint / 1000 / 2;
 			else
@@ -442,7 +443,8 @@ namespace com.ralsarix.ralsarix
 
 			foreach (WorkforceLocation locationData in clusterLocations)
 			{
-				locationData.Icon = CreateIcon(new List<string>() { locationData.Label + locationData.clusterLabel }, new List<string>() { locationData.BackgroundColor }, out maxPinWidth, false, labelHeight);
+				locationData.Icon = CreateIcon(new List<string>() { locationData.Label + locationData.clusterLabel }, new List<string>() { locationData.BackgroundColor }, out double pinWidth, false, labelHeight);
+				maxPinWidth = Math.Max(maxPinWidth, pinWidth);
 				if (locationData.clusterLabels != null)
 				{
 					locationData.InfoImage = CreateIcon(locationData.clusterLabels, locationData.clusterBackgroundColors, out infoPinWidth, true, labelHeight);
@@ -455,8 +457,8 @@ namespace com.ralsarix.ralsarix
 				if (locationCoordinates != null)
 				{
 					string[] parts = locationCoordinates.Split(',');
-					minLat = maxLat = double.Parse(parts[0]);
-					minLon = maxLon = double.Parse(parts[1]);
+					minLat = maxLat = double.Parse(parts[0], CultureInfo.InvariantCulture);
+					minLon = maxLon = double.Parse(parts[1], CultureInfo.InvariantCulture);
 				}				
 			}
 
@@ -471,6 +473,7 @@ namespace com.ralsarix.ralsarix
 				int counter = 0;
 
 				List<CustomPin> customPins = new List<CustomPin>();
+				map.Polylines.Clear();
 
 				foreach (WorkforceLocation locationData in clusterLocations)
 				{
@@ -557,7 +560,7 @@ namespace com.ralsarix.ralsarix
 							Pin marker = new Pin
 							{
 								Icon = BitmapDescriptorFactory.FromStream(stream),
-								Position = new Position(double.Parse(latlon[0]), double.Parse(latlon[1])),
+								Position = new Position(double.Parse(latlon[0], CultureInfo.InvariantCulture), double.Parse(latlon[1], CultureInfo.InvariantCulture)),
 								Label = "ddd"
 							};
 

@@ -18,7 +18,7 @@ namespace com.ralsarix.ralsarix
 
         void OnCloseMySites(object sender, EventArgs e)
         {
-            Navigation.PushModalAsync(new NavigationPage(new MainPage(null, null)));
+            Navigation.PopModalAsync();
         }
     }
 }

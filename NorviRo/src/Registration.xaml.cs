@@ -33,7 +33,7 @@ namespace com.ralsarix.ralsarix
           MainPage._OnTroubleshoot(sender, e);
         }
 
-        void OnRegister(object sender, EventArgs e)        {            
+        async void OnRegister(object sender, EventArgs e)        {            
             SQLite.SQLiteConnection Database=null;
             try
             {                
@@ -53,7 +53,10 @@ namespace com.ralsarix.ralsarix
                     {
                        validationJSON = await (await client.GetAsync(url)).Content.ReadAsStringAsync();
                     });
-                    t.Wait();
+                    try{
+                        await t;
+                    }catch(TaskCanceledException){
+                    }
                 }                
 
                 if(validationJSON==null){

@@ -215,7 +215,7 @@ namespace com.ralsarix.ralsarix
             }
             try
             {
-                string url = App.GetRalsaRixURL() + "&ValidateOTP=" + otp.Text.Trim()+"&ValidateEmployeeCode="+EmployeeCode.Text.Trim() ;
+                string url = App.GetRalsaRixURL() + "&ValidateOTP=" + otp.Text.Trim()+"&ValidateEmployeeCode="+System.Web.HttpUtility.UrlEncode(EmployeeCode.Text.Trim()) ;
                 RegisterWithURL(url);
             }
             catch (Exception err)
@@ -230,6 +230,8 @@ namespace com.ralsarix.ralsarix
             if ( MainPage._RecentClick(2) > 0 )
                 return;
             var answer = await DisplayActionSheet(App.Translate("Choose Option"), App.Translate("Cancel"), null, Localizationlanguage.English.ToString(), "සිංහල","Español");
+            if (answer == null || answer == App.Translate("Cancel"))
+                return;
             App.language = (Int32)Localizationlanguage.English;
             if (answer == "සිංහල")
                 App.language = (Int32)(Localizationlanguage.Sinhalese);

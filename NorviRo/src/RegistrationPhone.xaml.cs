@@ -65,7 +65,7 @@ namespace com.ralsarix.ralsarix
                 RegisterMessage.Text = null;
                 RegisterMessage.TextColor = Color.Red;
                 string staffid = StaffId.Text;
-                if (staffid == null)
+                if (string.IsNullOrWhiteSpace(staffid))
                 {
                     RegisterMessage.Text = "Staff Id is required";
                     return;
@@ -92,7 +92,7 @@ namespace com.ralsarix.ralsarix
                 }
                 RegisterMessage.TextColor = Color.Green;
                 RegisterMessage.Text = "Sending SMS to your phone";
-                string url = App.GetRalsaRixURL() + "&ValidateOTP=&StaffId=" + staffid + "&SendOTP=" + phoneNumber + "&CountryId=" + CountryId.ToString();
+                string url = App.GetRalsaRixURL() + "&ValidateOTP=&StaffId=" + System.Web.HttpUtility.UrlEncode(staffid) + "&SendOTP=" + phoneNumber + "&CountryId=" + CountryId.ToString();
                 await Task.Run(() =>
                 {
                     try

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -83,8 +84,8 @@ namespace com.ralsarix.ralsarix
             foreach (LocationDetail location in locations)
             {
 				var coords = location.locationCoordinates.Split(',');
-				var latitude = double.Parse(coords[0]);
-				var longitude = double.Parse(coords[1]);
+				var latitude = double.Parse(coords[0], CultureInfo.InvariantCulture);
+				var longitude = double.Parse(coords[1], CultureInfo.InvariantCulture);
 
 				if (latitude != 0.0 || longitude != 0.0)
 				{
@@ -131,7 +132,7 @@ namespace com.ralsarix.ralsarix
 					Type = XFormsPinType.Generic
 				});
 
-				map.MoveToRegion(XFormsMapSpan.FromCenterAndRadius(new XFormsPosition(punchData.location.Latitude, punchData.location.Longitude), XFormsDistance.FromMeters(Math.Max(punchData.nearestLocationDistance.Value * 2, 500))));
+				map.MoveToRegion(XFormsMapSpan.FromCenterAndRadius(new XFormsPosition(punchData.location.Latitude, punchData.location.Longitude), XFormsDistance.FromMeters(punchData.nearestLocationDistance == 9999999999 ? 500 : Math.Max(punchData.nearestLocationDistance.Value * 2, 500))));
 			}
 
             if (geoCircle != null)

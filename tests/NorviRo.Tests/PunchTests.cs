@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -29,6 +30,25 @@ namespace NorviRo.Tests
             Assert.Contains("Label PunchButtonLabel: Check In", TestPhone.Restart());
             Assert.Equal("1 16,0 16", string.Join(",", TestPhone.Server.Punches.Select(p => p.InOut + " " + p.DistanceInMts)));
             Assert.Equal("Acme House, Fort, Colombo, 42, York Street, Western Province, 00100", TestPhone.Server.Punches[0].Address);
+        }
+
+        [Fact]
+        public void APhoneWithDecimalCommasReadsTheFenceAndSendsItsPositionWithPoints()
+        {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                TestPhone.Register("ST001", "111111");
+                TestPhone.Do("gps 6.9272 79.8613");
+                TestPhone.Do("tap PunchButtonFrame");
+                TestPhone.Do("wait 3");
+                var punch = TestPhone.Server.Punches.Single();
+                Assert.Equal((6.9272, 79.8613, 16), (punch.Latitude, punch.Longitude, punch.DistanceInMts.Value));
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]

@@ -38,7 +38,7 @@ namespace com.ralsarix.ralsarix.Tracking
                         await LocalNotificationCenter.Current.Show(notification);
                     }
                     int wayPointsFrequencyInSeconds=MainPage.UserData.wayPointsFrequencyInSeconds;
-                    for ( int i=0;i< wayPointsFrequencyInSeconds;i++ )
+                    for ( int i=0;i< wayPointsFrequencyInSeconds && !token.IsCancellationRequested;i++ )
                         await Task.Delay(1*1000);
                 }
                 catch (Exception ex)
